@@ -209,7 +209,7 @@ public static partial class BridgeEndpoints
 
         db.Attempts.Add(attempt);
         notification.LastAttemptAtUtc = DateTime.UtcNow;
-        notification.Status = success ? NotificationStatus.Success : NotificationStatus.Failed;
+        notification.Status = success ? NotificationStatus.Sent : NotificationStatus.Failed;
         notification.LastError = error;
         await db.SaveChangesAsync(cancellationToken);
 
@@ -339,7 +339,7 @@ public static partial class BridgeEndpoints
 
         db.Attempts.Add(attempt);
         notification.LastAttemptAtUtc = DateTime.UtcNow;
-        notification.Status = success ? NotificationStatus.Success : NotificationStatus.Failed;
+        notification.Status = success ? NotificationStatus.Sent : NotificationStatus.Failed;
         notification.LastError = error;
         await db.SaveChangesAsync(cancellationToken);
 

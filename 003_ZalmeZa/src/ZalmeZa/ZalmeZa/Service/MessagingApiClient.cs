@@ -5,13 +5,13 @@ namespace ZalmeZa.Service.Services;
 
 public interface IMessagingApiClient
 {
-    Task<(bool ok, string error, MessagingResponse? resp)> SendAsync(
+    Task<(bool Success, string? ErrorMessage, MessagingResponse? Response)> SendAsync(
         MessagingRequest request,
         string? file = null,
         bool useMock = false,
         CancellationToken cancellationToken = default);
 
-    Task<(bool ok, string error, MessagingResponse? resp)> SendAsyncv2(
+    Task<(bool Success, string? ErrorMessage, MessagingResponse? Response)> SendAsyncv2(
         MessagingRequestv2 request,
         string? file = null,
         bool useMock = false,

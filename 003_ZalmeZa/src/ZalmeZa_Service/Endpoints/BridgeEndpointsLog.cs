@@ -1,0 +1,8 @@
+namespace ZalmeZa.Service.Endpoints;
+
+/// <summary>
+/// Categoría de log de los endpoints /bridge.
+/// </summary>
+public class BridgeEndpointsLog
+{
+}

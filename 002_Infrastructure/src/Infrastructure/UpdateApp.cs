@@ -290,7 +290,7 @@ internal class UpdateApp
             WorkingDirectory = Path.GetDirectoryName(updaterPath),
             Arguments = updaterArguments,
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
             WindowStyle = ProcessWindowStyle.Minimized
         });
 

@@ -68,7 +68,7 @@ public class ProxyAuditDbContextFactory : IDesignTimeDbContextFactory<ProxyAudit
         {
             ConnectionString = root["AuditPostgres:ConnectionString"]
                 ?? "Host=localhost;Port=5432;Database=zalmeza_audit;Username=postgres;Password=postgres",
-            Schema = root["AuditPostgres:Schema"]
+            Schema = root["AuditPostgres:Schema"] ?? "audit"
         };
 
         var optionsBuilder = new DbContextOptionsBuilder<ProxyAuditDbContext>();

@@ -242,7 +242,7 @@ public class Program
                         auditDb.Database.EnsureCreated();
                     }
 
-                    Log.Information("📚 Base de datos de auditoría proxy lista. Schema={Schema}", auditSchema ?? "public");
+                    Log.Information("📚 Base de datos de auditoría proxy lista. Schema={Schema}", auditSchema ?? "audit");
                 }
                 else
                 {

@@ -88,7 +88,7 @@ public class MonitorTests
         install.AddRelease("1.0.0.5");
         install.StartUpdateServer();
 
-        var monitor = install.StartMonitor($"--UpdateScheduleTime={DateTime.Now.AddSeconds(3):HH:mm:ss}");
+        var monitor = install.StartMonitor($"--UpdateScheduleTime={DateTime.Now.AddSeconds(6):HH:mm:ss}");
         Assert.Contains("Nueva version disponible: 1.0.0.5", monitor.Output);
         await monitor.WaitForOutputAsync("Actualizando a version v1.0.0.5", timeoutSeconds: 30);
 
@@ -135,7 +135,8 @@ public class MonitorTests
         on.Start();
         off.Start();
 
-        Assert.True(await ranAt.Task.WaitAsync(TimeSpan.FromSeconds(10)) >= at.AddMilliseconds(-at.Millisecond));
+        var scheduled = at.AddMilliseconds(-at.Millisecond);
+        Assert.InRange(await ranAt.Task.WaitAsync(TimeSpan.FromSeconds(10)), scheduled.AddMilliseconds(-100), scheduled.AddSeconds(1));
         await Task.Delay(TimeSpan.FromSeconds(1));
         Assert.Equal(0, runsWhileOff);
     }

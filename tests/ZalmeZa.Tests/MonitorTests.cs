@@ -159,7 +159,7 @@ public class MonitorTests
         Assert.True(body.GetProperty("success").GetBoolean());
         var copy = Regex.Match(service.Process.Output, @"IPC Monitor: (\S+)").Groups[1].Value;
         Assert.Contains($"-> {copy}", monitor.Output);
-        Assert.Matches(@"Archivo recibido: \w+\.pdf \(21 bytes\)", mock.Process.Output);
+        Assert.Contains($"Archivo recibido: {Path.GetFileName(sharePath)} (21 bytes)", mock.Process.Output);
         Assert.False(File.Exists(copy));
 
         using var missing = await service.Client.PostAsync("http://127.0.0.1:6060/copiar/", new StringContent(@"\\srv\tickets\no-existe.pdf"));

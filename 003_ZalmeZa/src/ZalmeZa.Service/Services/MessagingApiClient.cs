@@ -188,7 +188,7 @@ public class MessagingApiClient : IMessagingApiClient
                         return (false, errorMessage, null);
                     }
 
-                    var fileName = Path.GetFileName(finalFilePath);
+                    var fileName = originalFileName;
                     form.Add(new StringContent(fileName, System.Text.Encoding.UTF8), nameof(sendPayload.fileName));
 
                     var bytes = await File.ReadAllBytesAsync(finalFilePath, cancellationToken);

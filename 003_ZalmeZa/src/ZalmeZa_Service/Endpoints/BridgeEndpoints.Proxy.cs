@@ -79,11 +79,7 @@ public static partial class BridgeEndpoints
                 validationStatusCode,
                 validationError);
 
-            audit.Success = false;
-            audit.ErrorMessage = validationError;
-            await CompleteAuditAsync(audit, null, null, null, stopwatch.ElapsedMilliseconds, proxyAuditRepository, logger, cancellationToken);
-            RecordProxyOutcome("rejected", validationStatusCode, stopwatch.ElapsedMilliseconds);
-            await WriteProxyErrorAsync(response, validationStatusCode, validationError, cancellationToken);
+            await FailAsync(validationStatusCode, validationError, "rejected");
             return;
         }
 
@@ -108,7 +104,8 @@ public static partial class BridgeEndpoints
         outboundRequest.Headers.TryAddWithoutValidation(CorrelationIdHeaderName, correlationId);
 
         var client = httpClientFactory.CreateClient("MessagingApi");
-        client.Timeout = TimeSpan.FromSeconds(GetProxyTimeoutSeconds(configuration));
+        var timeoutSeconds = GetProxyTimeoutSeconds(configuration);
+        client.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
 
         try
         {
@@ -142,16 +139,22 @@ public static partial class BridgeEndpoints
             var timedOut = ex is TaskCanceledException;
             var statusCode = timedOut ? StatusCodes.Status504GatewayTimeout : StatusCodes.Status502BadGateway;
             var message = timedOut
-                ? $"El endpoint remoto no respondió dentro de {GetProxyTimeoutSeconds(configuration)} segundos."
+                ? $"El endpoint remoto no respondió dentro de {timeoutSeconds} segundos."
                 : $"No se pudo contactar el endpoint remoto: {ex.Message}";
 
             logger.LogWarning(ex, "Fallo del reenvío proxy. CorrelationId={CorrelationId}, StatusCode={StatusCode}", correlationId, statusCode);
 
+            audit.ExceptionType = ex.GetType().FullName;
+            await FailAsync(statusCode, message, timedOut ? "timeout" : "unreachable");
+        }
+
+        // Error respondido por el propio proxy: no hay respuesta remota que copiar
+        async Task FailAsync(int statusCode, string message, string outcome)
+        {
             audit.Success = false;
             audit.ErrorMessage = message;
-            audit.ExceptionType = ex.GetType().FullName;
             await CompleteAuditAsync(audit, null, null, null, stopwatch.ElapsedMilliseconds, proxyAuditRepository, logger, cancellationToken);
-            RecordProxyOutcome(timedOut ? "timeout" : "unreachable", statusCode, stopwatch.ElapsedMilliseconds);
+            RecordProxyOutcome(outcome, statusCode, stopwatch.ElapsedMilliseconds);
             await WriteProxyErrorAsync(response, statusCode, message, cancellationToken);
         }
     }

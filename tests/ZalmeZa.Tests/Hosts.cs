@@ -36,7 +36,7 @@ public sealed class ServiceHost : IDisposable
     {
         RootDataPath = Directory.CreateTempSubdirectory("zalmeza-service-").FullName;
         Url = $"http://127.0.0.1:{ProgramProcess.FreePort()}";
-        Process = ProgramProcess.Dotnet("003_ZalmeZa", "ZalmeZa.Service",
+        _arguments =
         [
             $"--RootDataPath={RootDataPath}",
             $"--urls={Url}",
@@ -44,14 +44,32 @@ public sealed class ServiceHost : IDisposable
             $"--MessagingApi:MockEndpointUrl={mockUrl}/api_pedidos/api/twilio/send-pdf",
             $"--MessagingApi:MockEndpointUrlv2={mockUrl}/api_pedidos/api/twilio/send-template",
             .. extraArguments.Select(argument => argument.Replace("{self}", Url))
-        ]);
-        Process.WaitForOutputAsync("Aplicación escuchando en").GetAwaiter().GetResult();
+        ];
+        Process = Start();
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
 
+    private string[] _arguments;
+
     public string RootDataPath { get; }
     public string Url { get; }
-    public ProgramProcess Process { get; }
+    public ProgramProcess Process { get; private set; }
+
+    /// <summary>Stops the service as its host does and starts it again on the same data, with further settings.</summary>
+    public void Restart(params string[] extraArguments)
+    {
+        Process.Stop();
+        Process.Dispose();
+        _arguments = [.. _arguments, .. extraArguments];
+        Process = Start();
+    }
+
+    private ProgramProcess Start()
+    {
+        var process = ProgramProcess.Dotnet("003_ZalmeZa", "ZalmeZa.Service", _arguments);
+        process.WaitForOutputAsync("Aplicación escuchando en").GetAwaiter().GetResult();
+        return process;
+    }
     public HttpClient Client { get; }
 
     public MessagingDbContext OpenDatabase() =>

@@ -73,6 +73,14 @@ public sealed class ProgramProcess : IDisposable
         }
     }
 
+    /// <summary>Stops the program as its host stops it (SIGTERM) and waits for it to exit.</summary>
+    public void Stop()
+    {
+        using (var kill = Process.Start("kill", ["-TERM", _process.Id.ToString()]))
+            kill.WaitForExit();
+        _process.WaitForExit(60_000);
+    }
+
     public void Dispose()
     {
         if (!_process.HasExited)

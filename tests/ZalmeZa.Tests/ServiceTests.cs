@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 using ZalmeZa.Service.Domain;
 
@@ -194,4 +195,45 @@ public class ServiceTests(ServiceFixture fixture) : IClassFixture<ServiceFixture
     }
 
     private int Forwarded() => fixture.Mock.Process.Output.Split("Nueva Peticion V2").Length;
+}
+
+public class NotificationWorkerRecoveryTests(MockApiHost mock) : IClassFixture<MockApiHost>
+{
+    private string SendPdf => mock.Url + "/api_pedidos/api/twilio/send-pdf";
+
+    [Fact]
+    public async Task Worker_KeepsSending_AfterTransientDatabaseError()
+    {
+        using var service = new ServiceHost(mock.Url);
+        var pdf = Path.Combine(service.RootDataPath, "bloqueo.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4 bloqueo");
+        await service.Client.PostAsync("/admin/pause", null);
+        var queued = await service.QueueAsync(new { Channel = "whatsapp", To = "5512345678", Text = "bloqueo", File = pdf });
+
+        using (var db = service.OpenDatabase())
+        {
+            db.Database.OpenConnection();
+            db.Database.ExecuteSqlRaw("BEGIN EXCLUSIVE");
+            await service.Client.PostAsync("/admin/resume", null);
+            await service.Process.WaitForOutputAsync("database is locked", 90);
+            db.Database.ExecuteSqlRaw("ROLLBACK");
+        }
+
+        await service.WaitForStatusAsync(queued, NotificationStatus.Sent);
+    }
+
+    [Fact]
+    public async Task Worker_RequeuesSendInterruptedByShutdown_AndSendsItAfterRestart()
+    {
+        using var service = new ServiceHost(mock.Url, $"--MessagingApi:MockEndpointUrl={SendPdf}?delayMs=30000");
+        var pdf = Path.Combine(service.RootDataPath, "apagado.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4 apagado");
+        var queued = await service.QueueAsync(new { Channel = "whatsapp", To = "5512345678", Text = "apagado", File = pdf });
+        await service.WaitForStatusAsync(queued, NotificationStatus.Sending);
+
+        service.Restart($"--MessagingApi:MockEndpointUrl={SendPdf}");
+
+        await service.WaitForStatusAsync(queued, NotificationStatus.Sent);
+        Assert.Equal([false, true], service.Attempts(queued).OrderBy(a => a.AttemptAtUtc).Select(a => a.Success));
+    }
 }

@@ -113,6 +113,7 @@ public class Program
                 catch (Exception ex)
                 {
                     errorMessage = ex.Message;
+                    Log.Warning("⚠️ No se pudo copiar settings.json a {RootDataPath}: {ErrorMessage}", rootDataPath, errorMessage);
                 }
 
             }

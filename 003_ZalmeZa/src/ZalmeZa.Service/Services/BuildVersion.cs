@@ -32,7 +32,7 @@ public class BuildVersion
             string fileLWTLong = File.GetLastWriteTime(target).ToLongTimeString();
             string fileLWTShort = File.GetLastWriteTime(target).ToShortDateString();
 
-            DateTime parsedDateTime = DateTime.Parse(fileLWTLong);
+            DateTime parsedDateTime = DateTime.Parse(fileLWTShort + " " + fileLWTLong);
             DateTime parsedUTC = parsedDateTime.ToUniversalTime();
 
             DateTime w32time = Convert.ToDateTime(File.GetLastWriteTimeUtc(target).ToShortDateString());
@@ -81,7 +81,7 @@ public class BuildVersion
             string fileLWTLong = File.GetLastWriteTime(target).ToLongTimeString();
             string fileLWTShort = File.GetLastWriteTime(target).ToShortDateString();
 
-            DateTime parsedDateTime = DateTime.Parse(fileLWTLong);
+            DateTime parsedDateTime = DateTime.Parse(fileLWTShort + " " + fileLWTLong);
             DateTime parsedUTC = parsedDateTime.ToUniversalTime();
 
             DateTime w32time = Convert.ToDateTime(File.GetLastWriteTimeUtc(target).ToShortDateString());

@@ -40,7 +40,7 @@ public static partial class BridgeEndpoints
             .WithName("Bridge_SendMessage")
             .WithSummary("Encola una notificación para envío.");
         group.MapPost("/twilio/send", SendTwilioMessagev2)
-            .WithName("Bridge_SendTwilioMessage_v2")
+            .WithName("Bridge_SendTwilioMessage")
             .WithSummary("Envía una notificación directamente al servicio remoto, version 2.");
         group.MapPost("/twilio/sendv1", SendTwilioMessage)
             .WithName("Bridge_SendTwilioMessage_v1")

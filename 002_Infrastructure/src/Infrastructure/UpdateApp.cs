@@ -284,7 +284,7 @@ internal class UpdateApp
 
         var currentProcessName = Process.GetCurrentProcess().ProcessName;
         var updaterArguments = $"\"/i:{installerPath}\" \"/a:{arguments}\" \"/p:{currentProcessName}\"";
-        Process.Start(new ProcessStartInfo
+        using var updaterProcess = Process.Start(new ProcessStartInfo
         {
             FileName = updaterPath,
             WorkingDirectory = Path.GetDirectoryName(updaterPath),

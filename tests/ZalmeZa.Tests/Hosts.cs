@@ -54,6 +54,7 @@ public sealed class ServiceHost : IDisposable
     public string RootDataPath { get; }
     public string Url { get; }
     public ProgramProcess Process { get; private set; }
+    public HttpClient Client { get; }
 
     /// <summary>Stops the service as its host does and starts it again on the same data, with further settings.</summary>
     public void Restart(params string[] extraArguments)
@@ -70,7 +71,6 @@ public sealed class ServiceHost : IDisposable
         process.WaitForOutputAsync("Aplicación escuchando en").GetAwaiter().GetResult();
         return process;
     }
-    public HttpClient Client { get; }
 
     public MessagingDbContext OpenDatabase() =>
         new(new DbContextOptionsBuilder<MessagingDbContext>()

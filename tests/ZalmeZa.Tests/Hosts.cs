@@ -15,7 +15,7 @@ public sealed class MockApiHost : IDisposable
     {
         var port = ProgramProcess.FreePort();
         Url = $"http://127.0.0.1:{port}";
-        Process = ProgramProcess.Dotnet("001_ZalmeZaMockApi/src/ZalmeZa.MockApi", "ZalmeZa.MockApi",
+        Process = ProgramProcess.Dotnet("src/ZalmeZa.MockApi", "ZalmeZa.MockApi",
             $"--Port={port}", "--DefaultMode=success");
         Process.WaitForOutputAsync("Now listening on").GetAwaiter().GetResult();
         Client = new HttpClient { BaseAddress = new Uri(Url) };
@@ -67,7 +67,7 @@ public sealed class ServiceHost : IDisposable
 
     private ProgramProcess Start()
     {
-        var process = ProgramProcess.Dotnet("003_ZalmeZa", "ZalmeZa.Service", _arguments);
+        var process = ProgramProcess.Dotnet("src/ZalmeZa.Service", "ZalmeZa.Service", _arguments);
         process.WaitForOutputAsync("Aplicación escuchando en").GetAwaiter().GetResult();
         return process;
     }

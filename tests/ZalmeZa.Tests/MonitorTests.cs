@@ -19,7 +19,7 @@ public sealed class MonitorInstall : IDisposable
     public MonitorInstall()
     {
         Root = Directory.CreateTempSubdirectory("zalmeza-install-").FullName;
-        var monitorOutput = ProgramProcess.BuildOutput("002_Infrastructure");
+        var monitorOutput = ProgramProcess.BuildOutput("src/ZalmeZa.Monitor");
         foreach (var file in Directory.GetFiles(monitorOutput, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(Root, "Monitor", Path.GetRelativePath(monitorOutput, file));
@@ -29,7 +29,7 @@ public sealed class MonitorInstall : IDisposable
 
         Directory.CreateDirectory(Path.Combine(Root, "Bin"));
         Directory.CreateDirectory(UpdaterFolder);
-        File.Copy(Path.Combine(ProgramProcess.BuildOutput("003_ZalmeZa"), "ZalmeZa.Service.dll"), Path.Combine(Root, "Bin", "ZalmeZa.Service.exe"));
+        File.Copy(Path.Combine(ProgramProcess.BuildOutput("src/ZalmeZa.Service"), "ZalmeZa.Service.dll"), Path.Combine(Root, "Bin", "ZalmeZa.Service.exe"));
         File.Copy(Path.Combine(ProgramProcess.RepoRoot, "stubs", "ZalmeZa.Service.Updater.exe"), Path.Combine(UpdaterFolder, "ZalmeZa.Service.Updater.exe"));
         Directory.CreateDirectory(Releases);
     }
@@ -45,7 +45,7 @@ public sealed class MonitorInstall : IDisposable
         var port = ProgramProcess.FreePort();
         var server = Start(new ProgramProcess("python3", [Path.Combine(ProgramProcess.RepoRoot, "stubs", "update_file_server.py"), Releases, port.ToString()]));
         server.WaitForOutputAsync("Update file server stand-in on").GetAwaiter().GetResult();
-        var shipped = File.ReadAllText(Path.Combine(ProgramProcess.BuildOutput("003_ZalmeZa"), "settings.json"));
+        var shipped = File.ReadAllText(Path.Combine(ProgramProcess.BuildOutput("src/ZalmeZa.Service"), "settings.json"));
         File.WriteAllText(ServiceSettingsPath, shipped.Replace("https://files.updates.example", $"http://127.0.0.1:{port}"));
     }
 

@@ -29,7 +29,7 @@ public class ServiceTests(ServiceFixture fixture) : IClassFixture<ServiceFixture
     [Fact]
     public async Task Startup_CopiesSettings_CreatesDatabase_AndLogsMessagingApiSettings()
     {
-        var shipped = Path.Combine(ProgramProcess.BuildOutput("003_ZalmeZa"), "settings.json");
+        var shipped = Path.Combine(ProgramProcess.BuildOutput("src/ZalmeZa.Service"), "settings.json");
         var copied = Path.Combine(_service.RootDataPath, "Data", "settings.json");
 
         Assert.Equal(File.ReadAllText(shipped), File.ReadAllText(copied));

@@ -80,8 +80,8 @@ public class Program
             appName = builder.Configuration["AppName"] ?? Path.GetFileNameWithoutExtension(Environment.ProcessPath);
             Log.Information("////===-===-=== Starting {AppName} v{Version} {BuildDate} ===-===-===\\\\\\\\",
                 appName,
-                new ZalmeZa.Service.Services.BuildVersion().GetBuildVersionData().Split('|')[0],
-                new ZalmeZa.Service.Services.BuildVersion().GetBuildVersionData().Split('|')[1]
+                new BuildVersion().GetBuildVersionData().Split('|')[0],
+                new BuildVersion().GetBuildVersionData().Split('|')[1]
             );
 
             Log.Information("🚀 Vireo Messaging iniciando...");
@@ -391,11 +391,10 @@ public class Program
 
             Log.Information("////===-===-=== Closing {AppName} v{Version} {BuildDate} ===-===-===\\\\\\\\",
                            appName,
-                            new ZalmeZa.Service.Services.BuildVersion().GetBuildVersionData().Split('|')[0],
-                            new ZalmeZa.Service.Services.BuildVersion().GetBuildVersionData().Split('|')[1]
+                            new BuildVersion().GetBuildVersionData().Split('|')[0],
+                            new BuildVersion().GetBuildVersionData().Split('|')[1]
                        );
 
-            Log.CloseAndFlush();
             Log.CloseAndFlush();
         }
 

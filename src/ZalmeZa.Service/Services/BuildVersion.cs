@@ -90,12 +90,12 @@ public class BuildVersion
             // Convert UTC to Pacific Standard Time (PST)
             string buildDate = TimeZoneInfo.ConvertTimeFromUtc(time, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time")).ToString("yyyy/MM/dd HH:mm:ss");
 
-            return apiVersion + "|" + buildDate + ""; ;
+            return apiVersion + "|" + buildDate;
         }
         catch
         {
         }
 
-        return String.Empty + "|" + String.Empty + "";
+        return "|";
     }
 }

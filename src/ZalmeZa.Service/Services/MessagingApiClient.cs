@@ -188,13 +188,12 @@ public class MessagingApiClient : IMessagingApiClient
                         return (false, errorMessage, null);
                     }
 
-                    var fileName = originalFileName;
-                    form.Add(new StringContent(fileName, System.Text.Encoding.UTF8), nameof(sendPayload.fileName));
+                    form.Add(new StringContent(originalFileName, System.Text.Encoding.UTF8), nameof(sendPayload.fileName));
 
                     var bytes = await File.ReadAllBytesAsync(finalFilePath, cancellationToken);
                     var fileContent = new ByteArrayContent(bytes);
                     fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
-                    form.Add(fileContent, "file", fileName);
+                    form.Add(fileContent, "file", originalFileName);
                 }
                 else
                 {

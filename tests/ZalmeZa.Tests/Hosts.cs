@@ -8,7 +8,7 @@ using ZalmeZa.Service.Domain;
 
 namespace ZalmeZa.Tests;
 
-/// <summary>The mock messaging API (001) on a free port.</summary>
+/// <summary>The mock messaging API on a free port.</summary>
 public sealed class MockApiHost : IDisposable
 {
     public MockApiHost()
@@ -28,7 +28,7 @@ public sealed class MockApiHost : IDisposable
     public void Dispose() => Process.Dispose();
 }
 
-/// <summary>The messaging service (003) started as Program.cs starts it, against a mock.</summary>
+/// <summary>The messaging service started as Program.cs starts it, against a mock.</summary>
 public sealed class ServiceHost : IDisposable
 {
     /// <param name="extraArguments">command-line settings; {self} stands for the service's own URL.</param>

@@ -8,7 +8,7 @@ using ZalmeZa.Service.Data;
 
 namespace ZalmeZa.Tests;
 
-/// <summary>Job S9 against the PostgreSQL that .ci/run starts (ZALMEZA_TEST_POSTGRES).</summary>
+/// <summary>The proxy audit against the PostgreSQL that .ci/run starts (ZALMEZA_TEST_POSTGRES).</summary>
 public class ProxyAuditTests(MockApiHost mock) : IClassFixture<MockApiHost>
 {
     [Fact]
